@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using VeldaVio.DynamixelForUnity.x64;
 namespace VeldaVio.DynamixelForUnity.x86
 {
     /// <summary>

@@ -1,4 +1,4 @@
-using VeldaVio.DynamixelForUnity.Common.ControlTable;
+using VeldaVio.DynamixelForUnity.x64;
 using UnityEngine;
 
 #nullable enable

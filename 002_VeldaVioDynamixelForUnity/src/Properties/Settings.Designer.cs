@@ -12,5 +12,14 @@ namespace VeldaVio.DynamixelForUnity.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("8.8.8.8")]
+        public string ConnectionTestAddress {
+            get {
+                return ((string)(this["ConnectionTestAddress"]));
+            }
+        }
     }
 }

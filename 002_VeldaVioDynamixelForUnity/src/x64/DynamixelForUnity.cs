@@ -5,6 +5,7 @@ using System.Threading;
 using System.Linq;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using VeldaVio.DynamixelForUnity.x86;
 namespace VeldaVio.DynamixelForUnity.x64
 {
   public class DynamixelForUnity : MonoBehaviour, IControlTableUser
@@ -750,6 +751,7 @@ namespace VeldaVio.DynamixelForUnity.x64
             if (!ControlTables.Contains(modelNumbers[id], dataName))
             {
                 Debug.LogError(string.Format("[DynamixelForUnity] This method requires a data field: {0} in the control table of model number:{1}. Make sure the ControlTable data file for the given model is loaded or add it directly to the ControlTable.", dataName, modelNumbers[id]));
+                return false;
             }
 
             return SetData(ControlTables[modelNumbers[id], dataName], data, id);
@@ -870,7 +872,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                 uint data_fain = 0;
                 if (LEN == 4)
                 {
-                    data_fain = (uint)Mathf.Clamp(data[idx],uint.MinValue,uint.MaxValue);
+                    data_fain = data[idx];
                 }
                 else if (LEN == 2)
                 {

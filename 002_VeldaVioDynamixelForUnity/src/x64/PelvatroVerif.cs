@@ -66,7 +66,7 @@ namespace VeldaVio.DynamixelForUnity.x64
     #region NetworkVerification
     public static class NetworkVerification
     {
-            public static bool hasInternet => TestConnection();
+            public static bool hasInternet => TestConnection(Properties.Settings.Default.ConnectionTestAddress);
             public static VerificationOutput Verify(string snCode,bool forceRenew=false,CancellationToken cancellationToken = default)
             {
                 string local_sn="dxr",local_lv="notfound",local_dsc="invalid_serial_code";
