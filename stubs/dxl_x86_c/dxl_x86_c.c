@@ -3,7 +3,9 @@
  * be had here; written from Core's declarations. It speaks Protocol 2.0 only. A port's name is the path of a device
  * file listing the servos on its bus (servo.c): every instruction goes onto that bus as an instruction packet and
  * every answer comes back as a status packet. Nothing waits in real time: a status that isn't there is a timeout.
+ * The servos on a device stay as they are for the life of the process, whichever port opens it.
  */
+#include <pthread.h>
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
@@ -36,7 +38,7 @@ typedef struct
     char *name;
     int open;
     int baudrate;
-    bus_t bus;
+    bus_t *bus;
     uint8_t bus_input[PACKET_MAX];
     int bus_input_length;
     uint8_t rx[RX_MAX];
@@ -72,14 +74,64 @@ typedef struct
     int count;
 } group_t;
 
+typedef struct
+{
+    char *name;
+    bus_t bus;
+} device_t;
+
+/* Ports, groups and devices are numbered from any thread, so their lists are taken under this lock. */
+static pthread_mutex_t lists_lock = PTHREAD_MUTEX_INITIALIZER;
 static port_t **ports;
 static int port_count;
 static group_t **groups;
 static int group_count;
+static device_t **devices;
+static int device_count;
 
 static port_t *port_at(int port_num)
 {
-    return port_num >= 0 && port_num < port_count ? ports[port_num] : NULL;
+    pthread_mutex_lock(&lists_lock);
+    port_t *port = port_num >= 0 && port_num < port_count ? ports[port_num] : NULL;
+    pthread_mutex_unlock(&lists_lock);
+    return port;
+}
+
+/* Appends item to a list under the lock; returns its number. */
+static int append(void ***list, int *count, void *item)
+{
+    pthread_mutex_lock(&lists_lock);
+    *list = realloc(*list, sizeof(void *) * (*count + 1));
+    (*list)[*count] = item;
+    int number = (*count)++;
+    pthread_mutex_unlock(&lists_lock);
+    return number;
+}
+
+/* The servos of the device file at name: read when it is first opened, NULL when it is no readable file. */
+static bus_t *device_bus(const char *name)
+{
+    bus_t bus;
+    if (!bus_load(&bus, name))
+    {
+        return NULL;
+    }
+    pthread_mutex_lock(&lists_lock);
+    for (int i = 0; i < device_count; i++)
+    {
+        if (strcmp(devices[i]->name, name) == 0)
+        {
+            pthread_mutex_unlock(&lists_lock);
+            free(bus.servos);
+            return &devices[i]->bus;
+        }
+    }
+    pthread_mutex_unlock(&lists_lock);
+    device_t *device = malloc(sizeof(device_t));
+    device->name = strdup(name);
+    device->bus = bus;
+    append((void ***)&devices, &device_count, device);
+    return &device->bus;
 }
 
 static double now_ms(void)
@@ -145,7 +197,7 @@ static void to_bus(port_t *port, const uint8_t *bytes, int length)
     {
         if (total >= 10)
         {
-            bus_process(&port->bus, port->baudrate, port->bus_input, total, port->rx, &port->rx_length, RX_MAX);
+            bus_process(port->bus, port->baudrate, port->bus_input, total, port->rx, &port->rx_length, RX_MAX);
         }
         consume(port->bus_input, &port->bus_input_length, total < 10 ? 4 : total);
     }
@@ -237,9 +289,7 @@ int portHandler(const char *port_name)
     port_t *port = calloc(1, sizeof(port_t));
     port->name = strdup(port_name ? port_name : "");
     port->baudrate = 57600;
-    ports = realloc(ports, sizeof(port_t *) * (port_count + 1));
-    ports[port_count] = port;
-    return port_count++;
+    return append((void ***)&ports, &port_count, port);
 }
 
 int openPort(int port_num)
@@ -253,7 +303,8 @@ int openPort(int port_num)
     {
         return 1;
     }
-    if (!bus_load(&port->bus, port->name))
+    port->bus = device_bus(port->name);
+    if (!port->bus)
     {
         return 0;
     }
@@ -268,7 +319,6 @@ void closePort(int port_num)
     port_t *port = port_at(port_num);
     if (port && port->open)
     {
-        bus_free(&port->bus);
         port->open = 0;
         port->rx_length = 0;
         port->bus_input_length = 0;
@@ -806,14 +856,15 @@ static int new_group(int port_num, uint8_t instruction, uint16_t address, uint16
     group->instruction = instruction;
     group->address = address;
     group->length = length;
-    groups = realloc(groups, sizeof(group_t *) * (group_count + 1));
-    groups[group_count] = group;
-    return group_count++;
+    return append((void ***)&groups, &group_count, group);
 }
 
 static group_t *group_at(int group_num, uint8_t instruction)
 {
-    return group_num >= 0 && group_num < group_count && groups[group_num]->instruction == instruction ? groups[group_num] : NULL;
+    pthread_mutex_lock(&lists_lock);
+    group_t *group = group_num >= 0 && group_num < group_count ? groups[group_num] : NULL;
+    pthread_mutex_unlock(&lists_lock);
+    return group && group->instruction == instruction ? group : NULL;
 }
 
 static param_t *find_param(group_t *group, uint8_t id)

@@ -133,13 +133,6 @@ int bus_load(bus_t *bus, const char *path)
     return 1;
 }
 
-void bus_free(bus_t *bus)
-{
-    free(bus->servos);
-    bus->servos = NULL;
-    bus->count = 0;
-}
-
 /* A servo hears and answers only at its own baud rate. */
 static int runs_at(const servo_t *servo, int baudrate)
 {

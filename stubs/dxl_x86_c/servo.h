@@ -34,7 +34,6 @@ int baud_index(int baudrate);
 
 /* Reads the device file at path; 0 when it can't be read. */
 int bus_load(bus_t *bus, const char *path);
-void bus_free(bus_t *bus);
 /* Hands one whole instruction packet, sent at baudrate, to the servos; their status packets are appended to out. */
 void bus_process(bus_t *bus, int baudrate, const uint8_t *packet, int length, uint8_t *out, int *out_length, int out_capacity);
 
