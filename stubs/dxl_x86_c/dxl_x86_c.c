@@ -19,18 +19,6 @@
 #define COMM_RX_CORRUPT -3002
 #define COMM_NOT_AVAILABLE -9000
 
-#define BROADCAST_ID 0xFE
-#define INST_PING 0x01
-#define INST_READ 0x02
-#define INST_WRITE 0x03
-#define INST_REG_WRITE 0x04
-#define INST_FACTORY_RESET 0x06
-#define INST_REBOOT 0x08
-#define INST_STATUS 0x55
-#define INST_SYNC_READ 0x82
-#define INST_SYNC_WRITE 0x83
-#define INST_BULK_READ 0x92
-#define INST_BULK_WRITE 0x93
 #define RX_MAX 65536
 
 typedef struct
