@@ -7,6 +7,7 @@ using VeldaVio.DynamixelForUnity.x64;
 var gameObject = new GameObject();
 var dxl = gameObject.AddComponent<DynamixelForUnity>();
 gameObject.AddComponent<ControlTableInjectorFromResources>();
+Debug.Log("Licence verified: " + dxl.Verification + (dxl.Verification ? "" : " (evaluation mode)"));
 
 if (dxl.ConnectDynamixel(args.Length > 0 ? args[0] : ""))
 {

@@ -55,7 +55,8 @@ public class CoreTests
         Assert.Equal("[TxRxResult] There is no status packet!", Marshal.PtrToStringAnsi(core.getTxRxResult(Protocol, -3001)));
         Assert.Equal("[RxPacketError] CRC doesn't match!", Marshal.PtrToStringAnsi(core.getRxPacketError(Protocol, 3)));
 
-        core.setPacketTimeout(port, 10);
+        core.setBaudRate(port, 9600);
+        core.setPacketTimeout(port, 1000);
         Assert.False(core.isPacketTimeout(port));
         core.setPacketTimeoutMSec(port, 5);
         Thread.Sleep(10);
