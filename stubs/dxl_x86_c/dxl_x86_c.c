@@ -9,6 +9,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
+#include <unistd.h>
 #include "servo.h"
 
 #define COMM_SUCCESS 0
@@ -100,7 +101,7 @@ static int append(void ***list, int *count, void *item)
 static bus_t *device_bus(const char *name)
 {
     bus_t bus;
-    if (!bus_load(&bus, name))
+    if (access(name, R_OK) != 0)
     {
         return NULL;
     }
@@ -110,11 +111,14 @@ static bus_t *device_bus(const char *name)
         if (strcmp(devices[i]->name, name) == 0)
         {
             pthread_mutex_unlock(&lists_lock);
-            free(bus.servos);
             return &devices[i]->bus;
         }
     }
     pthread_mutex_unlock(&lists_lock);
+    if (!bus_load(&bus, name))
+    {
+        return NULL;
+    }
     device_t *device = malloc(sizeof(device_t));
     device->name = strdup(name);
     device->bus = bus;
@@ -911,6 +915,10 @@ static void group_tx(group_t *group)
     int count = 0;
     int sync = group->instruction == INST_SYNC_READ || group->instruction == INST_SYNC_WRITE;
     int write = group->instruction == INST_SYNC_WRITE || group->instruction == INST_BULK_WRITE;
+    if (!group)
+    {
+        return;
+    }
     port_t *port = port_at(group->port);
     if (group->count == 0)
     {
@@ -953,8 +961,8 @@ static void group_rx(group_t *group)
 {
     uint8_t data[PACKET_MAX];
     int length;
-    port_t *port = port_at(group->port);
-    for (int i = 0; i < group->count; i++)
+    port_t *port = group ? port_at(group->port) : NULL;
+    for (int i = 0; port && i < group->count; i++)
     {
         param_t *param = &group->params[i];
         if (receive(port, param->id, data, &length) != COMM_SUCCESS)
@@ -969,19 +977,27 @@ static void group_rx(group_t *group)
     }
 }
 
-static int read_available(group_t *group, uint8_t id, uint16_t address, uint16_t data_length)
+/* Sends the group's packet and, when it went out, takes the statuses. */
+static void group_tx_rx(group_t *group)
+{
+    group_tx(group);
+    if (group && port_at(group->port)->comm_result == COMM_SUCCESS)
+    {
+        group_rx(group);
+    }
+}
+
+/* The parameter of id when its status held the asked range, else NULL. */
+static param_t *read_available(group_t *group, uint8_t id, uint16_t address, uint16_t data_length)
 {
     param_t *param = find_param(group, id);
-    return param && param->received && address >= param->address && address + data_length <= param->address + param->length;
+    return param && param->received && address >= param->address && address + data_length <= param->address + param->length ? param : NULL;
 }
 
 static uint32_t read_data(group_t *group, uint8_t id, uint16_t address, uint16_t data_length)
 {
-    if (!read_available(group, id, address, data_length))
-    {
-        return 0;
-    }
-    return get_le(find_param(group, id)->data + (address - find_param(group, id)->address), data_length);
+    param_t *param = read_available(group, id, address, data_length);
+    return param ? get_le(param->data + (address - param->address), data_length) : 0;
 }
 
 int groupSyncRead(int port_num, int protocol_version, uint16_t start_address, uint16_t data_length)
@@ -1007,38 +1023,22 @@ void groupSyncReadClearParam(int group_num)
 
 void groupSyncReadTxPacket(int group_num)
 {
-    group_t *group = group_at(group_num, INST_SYNC_READ);
-    if (group)
-    {
-        group_tx(group);
-    }
+    group_tx(group_at(group_num, INST_SYNC_READ));
 }
 
 void groupSyncReadRxPacket(int group_num)
 {
-    group_t *group = group_at(group_num, INST_SYNC_READ);
-    if (group)
-    {
-        group_rx(group);
-    }
+    group_rx(group_at(group_num, INST_SYNC_READ));
 }
 
 void groupSyncReadTxRxPacket(int group_num)
 {
-    group_t *group = group_at(group_num, INST_SYNC_READ);
-    if (group)
-    {
-        group_tx(group);
-        if (port_at(group->port)->comm_result == COMM_SUCCESS)
-        {
-            group_rx(group);
-        }
-    }
+    group_tx_rx(group_at(group_num, INST_SYNC_READ));
 }
 
 int groupSyncReadIsAvailable(int group_num, uint8_t id, uint16_t address, uint16_t data_length)
 {
-    return read_available(group_at(group_num, INST_SYNC_READ), id, address, data_length);
+    return read_available(group_at(group_num, INST_SYNC_READ), id, address, data_length) != NULL;
 }
 
 uint32_t groupSyncReadGetData(int group_num, uint8_t id, uint16_t address, uint16_t data_length)
@@ -1090,11 +1090,7 @@ void groupSyncWriteClearParam(int group_num)
 
 void groupSyncWriteTxPacket(int group_num)
 {
-    group_t *group = group_at(group_num, INST_SYNC_WRITE);
-    if (group)
-    {
-        group_tx(group);
-    }
+    group_tx(group_at(group_num, INST_SYNC_WRITE));
 }
 
 int groupBulkRead(int port_num, int protocol_version)
@@ -1119,38 +1115,22 @@ void groupBulkReadClearParam(int group_num)
 
 void groupBulkReadTxPacket(int group_num)
 {
-    group_t *group = group_at(group_num, INST_BULK_READ);
-    if (group)
-    {
-        group_tx(group);
-    }
+    group_tx(group_at(group_num, INST_BULK_READ));
 }
 
 void groupBulkReadRxPacket(int group_num)
 {
-    group_t *group = group_at(group_num, INST_BULK_READ);
-    if (group)
-    {
-        group_rx(group);
-    }
+    group_rx(group_at(group_num, INST_BULK_READ));
 }
 
 void groupBulkReadTxRxPacket(int group_num)
 {
-    group_t *group = group_at(group_num, INST_BULK_READ);
-    if (group)
-    {
-        group_tx(group);
-        if (port_at(group->port)->comm_result == COMM_SUCCESS)
-        {
-            group_rx(group);
-        }
-    }
+    group_tx_rx(group_at(group_num, INST_BULK_READ));
 }
 
 int groupBulkReadIsAvailable(int group_num, uint8_t id, uint16_t address, uint16_t data_length)
 {
-    return read_available(group_at(group_num, INST_BULK_READ), id, address, data_length);
+    return read_available(group_at(group_num, INST_BULK_READ), id, address, data_length) != NULL;
 }
 
 uint32_t groupBulkReadGetData(int group_num, uint8_t id, uint16_t address, uint16_t data_length)
@@ -1208,9 +1188,5 @@ void groupBulkWriteClearParam(int group_num)
 
 void groupBulkWriteTxPacket(int group_num)
 {
-    group_t *group = group_at(group_num, INST_BULK_WRITE);
-    if (group)
-    {
-        group_tx(group);
-    }
+    group_tx(group_at(group_num, INST_BULK_WRITE));
 }
