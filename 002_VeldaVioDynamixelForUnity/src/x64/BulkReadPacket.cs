@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using UnityEngine;
 using VeldaVio.DynamixelForUnity.x86;
 
@@ -63,12 +62,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                 }
             }
             core.groupBulkReadTxRxPacket(group_num);
-            var dxl_comm_result = core.getLastTxRxResult(portNum, DynamixelForUnity.PROTOCOL_VERSION);
-            if (dxl_comm_result != 0)
-            {
-                Debug.LogError(Marshal.PtrToStringAnsi(core.getTxRxResult(DynamixelForUnity.PROTOCOL_VERSION, dxl_comm_result)));
-                result = false;
-            }
+            result &= dynamixelForUnity.CommunicationResultHandler();
 
             Data = new uint[reads.Count];
             for (int i = 0; i < reads.Count; i++)

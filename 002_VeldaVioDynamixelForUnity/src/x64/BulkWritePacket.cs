@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using UnityEngine;
 using VeldaVio.DynamixelForUnity.x86;
 
@@ -65,12 +64,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                 }
             }
             core.groupBulkWriteTxPacket(group_num);
-            var dxl_comm_result = core.getLastTxRxResult(portNum, DynamixelForUnity.PROTOCOL_VERSION);
-            if (dxl_comm_result != 0)
-            {
-                Debug.LogError(Marshal.PtrToStringAnsi(core.getTxRxResult(DynamixelForUnity.PROTOCOL_VERSION, dxl_comm_result)));
-                result = false;
-            }
+            result &= dynamixelForUnity.CommunicationResultHandler();
             core.groupBulkWriteClearParam(group_num);
             return result;
         }

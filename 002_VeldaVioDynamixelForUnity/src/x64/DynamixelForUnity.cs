@@ -144,7 +144,7 @@ namespace VeldaVio.DynamixelForUnity.x64
             }
             return ConnectStatus;
         }
-        bool CommunicationResultHandler( bool hideErrorMsg = false, bool showSuccessMsg = false)
+        internal bool CommunicationResultHandler( bool hideErrorMsg = false, bool showSuccessMsg = false)
         {
             if (!CheckConnection())
             {
