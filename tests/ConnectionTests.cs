@@ -24,7 +24,7 @@ public class ConnectionTests
     }
 
     [Fact]
-    public void RefusesAnEmptyNameAndAPortThatWontOpen()
+    public async Task RefusesAnEmptyNameAndAPortThatWontOpen()
     {
         var dxl = Servos.Component();
 
@@ -33,6 +33,8 @@ public class ConnectionTests
         Assert.False(dxl.ConnectStatus);
         Assert.False(dxl.Ping(1));
         Assert.Null(dxl.ScanInBaudRate(BaudRate.bps57600));
+        Assert.Null(await dxl.SetUpAsync());
+        Assert.Null(dxl.SyncGetSignedDataGroup(116, 4, new byte[] { 1 }));
     }
 
     [Fact]

@@ -145,7 +145,7 @@ namespace VeldaVio.DynamixelForUnity.x86
         }
         public string getPortName(int port_num)
         {
-            return DynamixelDll.getPortName(port_num);
+            return Marshal.PtrToStringAnsi(DynamixelDll.getPortName(port_num));
         }
         public bool setBaudRate(int port_num, int baudrate)
         {
@@ -775,7 +775,7 @@ namespace VeldaVio.DynamixelForUnity.x86
             [DllImport(dll_path)]
             public static extern void groupBulkReadRxPacket(int group_num);
             [DllImport(dll_path)]
-            public static extern string getPortName(int port_num);
+            public static extern IntPtr getPortName(int port_num);
             [DllImport(dll_path)]
             public static extern byte getLastRxPacketError(int port_num, int protocol_version);
             [DllImport(dll_path)]

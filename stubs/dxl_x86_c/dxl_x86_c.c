@@ -336,11 +336,11 @@ void setPortName(int port_num, const char *port_name)
     }
 }
 
-/* .NET frees the returned string after copying it, so it is a malloc'd copy. */
+/* The port's own name buffer: the caller reads it and does not free it. */
 char *getPortName(int port_num)
 {
     port_t *port = port_at(port_num);
-    return strdup(port ? port->name : "");
+    return port ? port->name : "";
 }
 
 int setBaudRate(int port_num, int baudrate)

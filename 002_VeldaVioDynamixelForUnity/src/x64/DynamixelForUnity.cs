@@ -170,7 +170,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                 }
                 return false;
             }
-            if (showMessage && !showSuccessMsg)
+            if (showMessage && showSuccessMsg)
             {
                 Debug.Log(Marshal.PtrToStringAnsi(core.getTxRxResult(PROTOCOL_VERSION, dxl_comm_result)));
             }
@@ -462,6 +462,11 @@ namespace VeldaVio.DynamixelForUnity.x64
         public async Task<byte[]> SetUpAsync(byte[] idsForScan = null, bool scanAllBaudRateIfNotFound = true, CancellationToken cancellationToken = default)
         {
             byte[] foundIds = await ScanInBaudRateAsync(baudRate, idsForScan, cancellationToken).ConfigureAwait(false);
+            if (foundIds == null)
+            {
+                Debug.LogError("[DynamixelForUnity] Cannot detect any servomotor.");
+                return null;
+            }
 
             if (foundIds.Length == 0 & scanAllBaudRateIfNotFound)
             {
@@ -580,6 +585,7 @@ namespace VeldaVio.DynamixelForUnity.x64
             else
             {
                 Debug.LogError("[DynamixelForUnity] Failed to open " + deviceName + " port");
+                ConnectStatus = false;
                 return;
             }
             if (withSetBaudRate)
@@ -886,6 +892,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                 if (!core.groupSyncWriteAddParam(group_num, _id, data_fain, LEN))
                 {
                     Debug.LogError("[DynamixelForUnity] [ID: " + _id + "] groupSyncWrite addparam failed");
+                    core.groupSyncWriteClearParam(group_num);
                     return false;
                 }
                 idx++;
@@ -1073,7 +1080,8 @@ namespace VeldaVio.DynamixelForUnity.x64
                 if (!core.groupSyncReadIsAvailable(group_num, _id, ADDR, LEN))
                 {
                     Debug.LogError("[DynamixelForUnity] [ID: " + _id + "] groupSyncRead getdata failed");
-                    return data;
+                    core.groupSyncReadClearParam(group_num);
+                    return null;
                 }
             }
             for (int i = 0; i < ids.Length; i++)
@@ -1133,6 +1141,10 @@ namespace VeldaVio.DynamixelForUnity.x64
             {
                 var correspondingIDIndices = group.Value.idses;
                 var data = SyncGetDataGroup(group.Key, group.Value.ids.ToArray());
+                if (data == null)
+                {
+                    return null;
+                }
                 for (int i = 0; i < correspondingIDIndices.Count; i++)
                 {
                     res[correspondingIDIndices[i]] = data[i];
@@ -1149,7 +1161,7 @@ namespace VeldaVio.DynamixelForUnity.x64
 
         public int[] SyncGetSignedDataGroup(ushort ADDR, ushort LEN, byte[] ids = null)
         {
-            return SyncGetDataGroup(ADDR, LEN, ids).Select(d => ToSigned(d, LEN)).ToArray();
+            return SyncGetDataGroup(ADDR, LEN, ids)?.Select(d => ToSigned(d, LEN)).ToArray();
         }
 
         public int[] SyncGetSignedDataGroup(ControlTableAddressInfo addressInfo, byte[] ids = null)
@@ -1198,6 +1210,10 @@ namespace VeldaVio.DynamixelForUnity.x64
             {
                 var correspondingIDIndices = group.Value.idses;
                 var data = SyncGetSignedDataGroup(group.Key, group.Value.ids.ToArray());
+                if (data == null)
+                {
+                    return null;
+                }
                 for (int i = 0; i < correspondingIDIndices.Count; i++)
                 {
                     res[correspondingIDIndices[i]] = data[i];
