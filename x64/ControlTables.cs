@@ -41,7 +41,7 @@ namespace VeldaVio.DynamixelForUnity.x64
 
                     // This flag is reset for each text, so each text holds exactly one model: one
                     // header followed by its rows.
-                    bool flag = true;
+                    bool isHeader = true;
                     int importKey = -1;
 
                     while (sr.Peek() > -1)
@@ -51,7 +51,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                             continue;
 
                         var split = line.Split(',');
-                        if (flag)
+                        if (isHeader)
                         {
                             // The first non-blank, non-comment line of each text is the header
                             // "name:number". For example, "ABC:30" gives model 30 with the name
@@ -63,7 +63,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                             data.Add(importKey, new Dictionary<string, ControlTableAddressInfo>());
                             ModelNames.Add(importKey, split[0].Split(':')[0].Trim());
 
-                            flag = false;
+                            isHeader = false;
 
                         }
                         else if (!string.IsNullOrWhiteSpace(split[0]))
@@ -103,7 +103,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                 using (var sr = new StringReader(text))
                 {
 
-                    bool flag = true;
+                    bool isHeader = true;
                     int importKey = -1;
 
                     while (sr.Peek() > -1)
@@ -113,13 +113,13 @@ namespace VeldaVio.DynamixelForUnity.x64
                             continue;
 
                         var split = line.Split(',');
-                        if (flag)
+                        if (isHeader)
                         {
                             importKey = int.Parse(split[0].Split(':')[1].Trim());
                             data.Add(importKey, new Dictionary<string, ControlTableAddressInfo>());
                             ModelNames.Add(importKey, split[0].Split(':')[0].Trim());
 
-                            flag = false;
+                            isHeader = false;
 
                         }
                         else if (!string.IsNullOrWhiteSpace(split[0]))

@@ -875,21 +875,21 @@ namespace VeldaVio.DynamixelForUnity.x64
             int idx = 0;
             foreach (byte _id in ids)
             {
-                uint data_fain = 0;
+                uint clamped_data = 0;
                 if (LEN == 4)
                 {
-                    data_fain = data[idx];
+                    clamped_data = data[idx];
                 }
                 else if (LEN == 2)
                 {
-                    data_fain = (uint)Mathf.Clamp(data[idx], ushort.MinValue, ushort.MaxValue);
+                    clamped_data = (uint)Mathf.Clamp(data[idx], ushort.MinValue, ushort.MaxValue);
                 }
                 else if (LEN == 1)
                 {
-                    data_fain = (uint)Mathf.Clamp(data[idx], byte.MinValue, byte.MaxValue);
+                    clamped_data = (uint)Mathf.Clamp(data[idx], byte.MinValue, byte.MaxValue);
                 }
 
-                if (!core.groupSyncWriteAddParam(group_num, _id, data_fain, LEN))
+                if (!core.groupSyncWriteAddParam(group_num, _id, clamped_data, LEN))
                 {
                     Debug.LogError("[DynamixelForUnity] [ID: " + _id + "] groupSyncWrite addparam failed");
                     core.groupSyncWriteClearParam(group_num);
@@ -1118,7 +1118,7 @@ namespace VeldaVio.DynamixelForUnity.x64
             }
             var idToModelDictionary = ids.ToDictionary(id => id,id => modelNumbers[id]);
 
-            var uniqueAddressInfoData = new Dictionary<ControlTableAddressInfo, (List<byte> ids,List<int> idses)>();
+            var uniqueAddressInfoData = new Dictionary<ControlTableAddressInfo, (List<byte> ids,List<int> indices)>();
 
             for (int i = 0; i < ids.Length; i++)
             {
@@ -1131,7 +1131,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                         uniqueAddressInfoData[addressInfo] = (new List<byte>(), new List<int>());
                     }
                     uniqueAddressInfoData[addressInfo].ids.Add(ids[i]);
-                    uniqueAddressInfoData[addressInfo].idses.Add(i);
+                    uniqueAddressInfoData[addressInfo].indices.Add(i);
                 }
             }
 
@@ -1139,7 +1139,7 @@ namespace VeldaVio.DynamixelForUnity.x64
 
             foreach (var group in uniqueAddressInfoData)
             {
-                var correspondingIDIndices = group.Value.idses;
+                var correspondingIDIndices = group.Value.indices;
                 var data = SyncGetDataGroup(group.Key, group.Value.ids.ToArray());
                 if (data == null)
                 {
@@ -1187,7 +1187,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                 return null;
             }
             var idToModelDictionary = ids.ToDictionary(id => id,id => modelNumbers[id]);
-            var uniqueAddressInfoData = new Dictionary<ControlTableAddressInfo, (List<byte> ids, List<int> idses)>();
+            var uniqueAddressInfoData = new Dictionary<ControlTableAddressInfo, (List<byte> ids, List<int> indices)>();
             for (int i = 0; i < ids.Length; i++)
             {
                 int modelNumber = idToModelDictionary[ids[i]];
@@ -1200,7 +1200,7 @@ namespace VeldaVio.DynamixelForUnity.x64
                     }
 
                     uniqueAddressInfoData[addressInfo].ids.Add(ids[i]);
-                    uniqueAddressInfoData[addressInfo].idses.Add(i);
+                    uniqueAddressInfoData[addressInfo].indices.Add(i);
                 }
             }
 
@@ -1208,7 +1208,7 @@ namespace VeldaVio.DynamixelForUnity.x64
 
             foreach (var group in uniqueAddressInfoData)
             {
-                var correspondingIDIndices = group.Value.idses;
+                var correspondingIDIndices = group.Value.indices;
                 var data = SyncGetSignedDataGroup(group.Key, group.Value.ids.ToArray());
                 if (data == null)
                 {
