@@ -203,7 +203,6 @@ namespace VeldaVio.DynamixelForUnity.x64
                     Debug.Log("[DynamixelForUnity] Scanning all ids ...");
                 }
                 int MAX = 252;
-                int idAmount = 0;
                 for (byte i = 0; i < MAX; ++i)
                 {
                     if (Ping(i))
@@ -212,7 +211,6 @@ namespace VeldaVio.DynamixelForUnity.x64
                         {
                             Debug.Log("[DynamixelForUnity] [ID " + i.ToString() + "] : Responded");
                         }
-                        idAmount++;
                         foundIds.Add(i);
                     }
                 }
@@ -288,7 +286,6 @@ namespace VeldaVio.DynamixelForUnity.x64
                     Debug.Log("[DynamixelForUnity] Scanning all id ...");
                 }
                 int MAX = 252;
-                int idAmount = 0;
                 for (byte i = 0; i < MAX; ++i)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -298,7 +295,6 @@ namespace VeldaVio.DynamixelForUnity.x64
                         {
                             Debug.Log("[DynamixelForUnity] [ID " + i.ToString() + "] : Responded!");
                         }
-                        idAmount++;
                         foundIds.Add(i);
                     }
 
@@ -721,12 +717,12 @@ namespace VeldaVio.DynamixelForUnity.x64
             else if (LEN == 2)
             {
                 data = (data < ushort.MaxValue) ? data : ushort.MaxValue;
-                core.write2ByteTxRx(portNum, PROTOCOL_VERSION, id, ADDR, (ushort)Mathf.Clamp(data, ushort.MinValue, ushort.MaxValue));
+                core.write2ByteTxRx(portNum, PROTOCOL_VERSION, id, ADDR, (ushort)data);
             }
             else if (LEN == 1)
             {
                 data = (data < byte.MaxValue) ? data : byte.MaxValue;
-                core.write1ByteTxRx(portNum, PROTOCOL_VERSION, id, ADDR, (byte)Mathf.Clamp(data, byte.MinValue, byte.MaxValue));
+                core.write1ByteTxRx(portNum, PROTOCOL_VERSION, id, ADDR, (byte)data);
             }
 
             return CommunicationResultHandler();
@@ -746,7 +742,7 @@ namespace VeldaVio.DynamixelForUnity.x64
         {
             if (!modelNumbers.ContainsKey(id))
             {
-                Debug.LogError(string.Format("[DynamixelForUnity] This method requires that the ID be associated with a model number in the ModelNumber dictionary. Run SetIDsForUse() or add it directly to the ModelNumber dictionary."));
+                Debug.LogError("[DynamixelForUnity] This method requires that the ID be associated with a model number in the ModelNumber dictionary. Run SetIDsForUse() or add it directly to the ModelNumber dictionary.");
                 return false;
             }
             if (!ControlTables.Contains(modelNumbers[id]))
